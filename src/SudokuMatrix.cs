@@ -1,8 +1,47 @@
 using System;
+using System.Runtime.InteropServices;
 
 
 namespace Sudoku
 {
+    /// <summary>
+    /// Per-cell flags of one layer, one bit each, so all eight fill the byte.
+    /// </summary>
+    [Flags]
+    public enum TFlags : byte
+    {
+        lockQuad      = 1,
+        lockX         = 2,
+        lockY         = 4,
+        lockArea      = 8,
+        VisibleFlag   = 16,
+        solutionFlag  = 32,
+        mustVisiFlag  = 64,
+        showErrorFlag = 128
+    }
+
+    /// <summary>
+    /// Candidate mask: digit nr is bit1 shifted left by nr - 1.
+    /// </summary>
+    public enum TBitSet : ushort
+    {
+        bit1 = 1
+    }
+
+    public enum TGameLevel
+    {
+    }
+
+    /// <summary>
+    /// One cell of one layer: v is the byte as a number, s the same byte as flags.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit)]
+    public struct TMatrix
+    {
+        [FieldOffset(0)] public byte v;
+        [FieldOffset(0)] public TFlags s;
+    }
+
     /// <summary>
     /// Repeatable pseudo-random source: seeding with the same value through SetRand(UInt64) gives
     /// the same sequence, which is what makes a game number reproducible. Only SetRand() draws from
@@ -123,8 +162,8 @@ namespace Sudoku
         /*-------------------------------------------*/
         public void CopyFrom(SudokuMatrix a)
         {
-            // Copies values only, not flags, for layers 0..Depth; higher layers keep what they
-            // held. Depth must be at most 10 to stay inside the array.
+            // Copies each cell's byte, flags included, for layers 0..Depth; higher layers keep
+            // what they held. Depth must be at most 10 to stay inside the array.
             for (byte sp = 0; sp <= Depth; sp++)
                 for (byte i = 0; i < HSize; i++)
                     for (byte j = 0; j < vSize; j++)
@@ -782,8 +821,8 @@ namespace Sudoku
         /*-------------------------------------------*/
         private static void RestoreVisibleFlags(ref SudokuMatrix m)
         {
-            // CopyFrom copies values only, so a copy gets its visibility here before TestGame
-            // reads layer 1.
+            // ResetSolution's ClearMatrix wipes layer 1's visibility, so it is put back here
+            // before TestGame reads layer 1.
             for (int i = 0; i <= SolX; i++)
                 for (int j = 0; j <= solY; j++)
                     if ((solutionArea[i, j] & TFlags.VisibleFlag) != 0)
