@@ -66,6 +66,7 @@ namespace Sudoku
         public void SetRand(UInt64 n)
         {
             zrng = n;
+            GameNumber = (UInt32) n;
         }
         /// <summary>
         /// Scales the next fraction in (0, 1] by n and truncates. Rnd(8) with a fraction of 0.5

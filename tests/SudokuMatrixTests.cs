@@ -159,6 +159,7 @@ namespace Sudoku.Tests
             sm.ClearMatrix(0, SudokuMatrix.Depth);
             StartNewGame(sm);
 
+            Assert.Equal(555u, sm.rd.GameNumber);
             Assert.Equal(Givens(NewGame(555, 30)), Givens(sm));
         }
 
