@@ -345,7 +345,7 @@ namespace Sudoku
                 testenX++;
                 if (testenX >= vSize)
                 {
-                    testenX = 1;
+                    testenX = 0;
                     errCnt++;
                     if (errCnt == 2)
                     {

@@ -140,6 +140,26 @@ namespace Sudoku.Tests
 
             Assert.Equal(0, Solve(sm));
             Assert.Equal(layer0, Shown(sm));
+
+            // Row 0 holds 1..8; 9 is barred from columns 1..8 by the 9s below, so it can only
+            // take column 0 once that cell's 1 moves to the free last cell.
+            SudokuMatrix grid = NewSm();
+            grid.RestartMatrix();
+            for (byte x = 0; x < 8; x++)
+            {
+                grid.SetSudokuNumber((byte)(x + 1), x, 0);
+                grid.LockArray(x + 1, x, 0);
+            }
+            foreach ((byte x, byte y) in new (byte, byte)[] { (1, 4), (2, 7), (4, 1), (7, 2) })
+            {
+                grid.SetSudokuNumber(9, x, y);
+                grid.LockArray(9, x, y);
+            }
+            grid.actualNr = 9;
+            grid.rd.SetRand(1);
+            Assert.Equal(0, grid.NewMatrix());
+            Assert.Equal(9, grid.GetSudokuNr(0, 0));
+            Assert.Equal(1, grid.GetSudokuNr(8, 0));
         }
 
         [Fact]
