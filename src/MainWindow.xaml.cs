@@ -482,12 +482,15 @@ namespace Sudoku
             saveFileDialog1.Title = "Load Sudoku";
             if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
+                SudokuMatrix before = new SudokuMatrix();
+                FileStream df = null;
+                before.CopyFrom(sm);
                 try
                 {
                     sm.ClearMatrix(0, SudokuMatrix.Depth);
                     ClearScreenMatrix();
 
-                    FileStream df = new FileStream(saveFileDialog1.FileName, FileMode.Open);
+                    df = new FileStream(saveFileDialog1.FileName, FileMode.Open);
                     BinaryReader dataFile = new BinaryReader(df);
 
                     // The file holds SudokuMatrix.Depth + 1 layers of 81 bytes each, with only the
@@ -510,6 +513,13 @@ namespace Sudoku
                 }
                 catch (Exception)
                 {
+                    // A file that can't be read in full is closed, and the game shown before stays.
+                    if (df != null) df.Close();
+                    sm.CopyFrom(before);
+                    ShowUserNumbers();
+                    ShowVisibleNumbers();
+                    Question InputMsg = new Question("Load Sudoku", "The file could not be read.", this);
+                    InputMsg.ShowDialog();
                 }
             }
         }
