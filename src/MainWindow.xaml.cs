@@ -62,7 +62,7 @@ namespace Sudoku
             DataContext = this;
 
             InitLabArray();
-            InitBorders(6, 2);
+            InitBorders(WideBord, SmallBord);
 
             // Init Sudoku Matrix
             sm = new SudokuMatrix();

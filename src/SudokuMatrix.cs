@@ -110,7 +110,7 @@ namespace Sudoku
         /// <summary>
         /// Indexed [layer, x, y]. Layer 0 holds the generated digits; layers 1..highNum hold
         /// per-digit flags, and layer 1 also carries each cell's visibility; layer Depth holds the
-        /// player's entries; the solver writes placed digits to layer 10.
+        /// player's entries, and the solver writes its placed digits there too.
         /// </summary>
         public TMatrix[,,] matrix = new TMatrix[11, 9, 9];
 
@@ -542,9 +542,9 @@ namespace Sudoku
         {
             short n, vz;
 
-            // Clears values in digit layers 1..9, then locks every visible clue from layer 0 and
-            // every player entry, so each pass starts from the current grid.
-            m.ClearMatrix(1, 9);
+            // Clears values in digit layers 1..highNum, then locks every visible clue from layer 0
+            // and every player entry, so each pass starts from the current grid.
+            m.ClearMatrix(1, highNum);
             for (short i = 0; i < HSize; i++)
                 for (short j = 0; j < vSize; j++)
                 {
@@ -582,7 +582,7 @@ namespace Sudoku
             short number = 0;
             byte  nr = 0;
 
-            // A cell with exactly one candidate gets that digit, locked and written to layer 10.
+            // A cell with exactly one candidate gets that digit, locked and written to layer Depth.
             // Locks apply during the scan, so later cells already see them. In OneStepMode the
             // first placement is reported through OneStepX, OneStepY and OneStepVal, and 1 is
             // returned.
@@ -601,7 +601,7 @@ namespace Sudoku
                     if (cnt == 1)
                     {
                         m.LockArray(nr, j, k);
-                        m.matrix[10, j, k].v = nr;
+                        m.matrix[Depth, j, k].v = nr;
                         number++;
                         if (m.OneStepMode)
                         {
@@ -646,7 +646,7 @@ namespace Sudoku
                         if (sum == 1)
                         {
                             m.LockArray(nr, xx, yy);
-                           m.matrix[10, xx, yy].v = nr;
+                           m.matrix[Depth, xx, yy].v = nr;
                             cnt++;
                             if (m.OneStepMode)
                             {
@@ -687,7 +687,7 @@ namespace Sudoku
                     if (sum == 1)
                     {
                         m.LockArray(i, j, yy);
-                        m.matrix[10, j, yy].v = (byte)i;
+                        m.matrix[Depth, j, yy].v = (byte)i;
                         cnt++;
                         if (m.OneStepMode)
                         {
@@ -717,7 +717,7 @@ namespace Sudoku
                     if (sum == 1)
                     {
                         m.LockArray(i, xx, k);
-                        m.matrix[10, xx, k].v = (byte)i;
+                        m.matrix[Depth, xx, k].v = (byte)i;
                         cnt++;
                         if (m.OneStepMode)
                         {
@@ -788,7 +788,7 @@ namespace Sudoku
                     {
                         int nr;
                         TBitSet bit = TBitSet.bit1;
-                        for (nr = 1; nr <= 9; nr++)
+                        for (nr = 1; nr <= highNum; nr++)
                         {
                             if ((bit & n1) != 0)
                                 Exclude(ref m.matrix[nr, i, j].s, TFlags.solutionFlag);
@@ -810,7 +810,7 @@ namespace Sudoku
                     {
                         int nr;
                         TBitSet bit = TBitSet.bit1;
-                        for (nr = 1; nr <= 9; nr++)
+                        for (nr = 1; nr <= highNum; nr++)
                         {
                             if ((bit & n1) != 0)
                                 Exclude(ref m.matrix[nr, i, j].s, TFlags.solutionFlag);
@@ -1204,7 +1204,7 @@ namespace Sudoku
                 for (nr = 1; nr <= highNum; nr++)
                     if ((o.matrix[nr, xx, yy].s & TFlags.solutionFlag) != 0)
                     {
-                        o.matrix[10, xx, yy].v = (byte)nr;
+                        o.matrix[Depth, xx, yy].v = (byte)nr;
 
                         o.LockArray(nr, xx, yy);
                         cnt = -1;
