@@ -294,7 +294,7 @@ namespace Sudoku
                 InputArea[i].Foreground = PassivInputColor;
                 InputArea[i].Background = PassivBackground;
                 InputArea[i].FontWeight = PassivWeight;
-                if (sender == InputArea[i] as Label)
+                if (sender == InputArea[i])
                 {
                     InputArea[i].Foreground = MemoInputMode ? MemoBrush : PlayBrush;
 

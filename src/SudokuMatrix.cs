@@ -288,7 +288,6 @@ namespace Sudoku
         {
             int errCnt = 0;
             int x, y;
-            int retValue = 0;
 
             x = vx;
             y = vy;
@@ -305,8 +304,7 @@ namespace Sudoku
                     errCnt++;
                     if (errCnt == 2)
                     {
-                        retValue = ChangeDigit(n, vx, vy);
-                        return retValue;
+                        return ChangeDigit(n, vx, vy);
                     }
                 }
             }
@@ -314,7 +312,7 @@ namespace Sudoku
             matrix[0, x, y].v = (byte)n;
 
             LockArray(n, x, y);
-            return retValue;
+            return 0;
         }
         /*-------------------------------------------*/
         private int ChangeDigit(int n, int vx, int vy)
@@ -870,7 +868,7 @@ namespace Sudoku
                 {
                     if (sum[j] == 2)
                     {
-                        for (k = (short)(j + 1); k <= vSize; k++)
+                        for (k = j + 1; k <= vSize; k++)
                         {
                             if (nbits[k] == nbits[j])
                             {
@@ -912,7 +910,7 @@ namespace Sudoku
                 {
                     if (sum[i] == 2)
                     {
-                        for (k = (short)(i + 1); k <= vSize; k++)
+                        for (k = i + 1; k <= vSize; k++)
                         {
                             if (nbits[k] == nbits[i])
                             {
@@ -960,7 +958,7 @@ namespace Sudoku
                         {
                             if (sum[i + j * 3] == 2)
                             {
-                                for (k = (short)(i + 1 + j * 3); k <= vSize; k++)
+                                for (k = i + 1 + j * 3; k <= vSize; k++)
                                 {
                                     if (nbits[k] == nbits[i + j * 3])
                                     {
@@ -1066,14 +1064,14 @@ namespace Sudoku
                     if ((m.matrix[1, xx, yy].s & TFlags.VisibleFlag) != 0)
                         nr = m.GetSudokuNr(xx, yy);
                     else
-                        nr = (short)m.GetUserNr(xx, yy);
+                        nr = m.GetUserNr(xx, yy);
 
                     if (nr > 0)
                         if (lpMap[nr, 0] == 0)
                         {
                             lpMap[nr, 0] = 1;
-                            lpMap[nr, 1] = (short)xx;
-                            lpMap[nr, 2] = (short)yy;
+                            lpMap[nr, 1] = xx;
+                            lpMap[nr, 2] = yy;
                         }
                         else
                         {
@@ -1102,8 +1100,8 @@ namespace Sudoku
                         if (lpMap[nr, 0] == 0)
                         {
                             lpMap[nr, 0] = 1;
-                            lpMap[nr, 1] = (short)xx;
-                            lpMap[nr, 2] = (short)yy;
+                            lpMap[nr, 1] = xx;
+                            lpMap[nr, 2] = yy;
                         }
                         else
                         {
@@ -1135,8 +1133,8 @@ namespace Sudoku
                                 if (lpMap[nr, 0] == 0)
                                 {
                                     lpMap[nr, 0] = 1;
-                                    lpMap[nr, 1] = (short)xx;
-                                    lpMap[nr, 2] = (short)yy;
+                                    lpMap[nr, 1] = xx;
+                                    lpMap[nr, 2] = yy;
                                 }
                                 else
                                 {
