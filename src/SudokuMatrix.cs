@@ -49,7 +49,7 @@ namespace Sudoku
     /// </summary>
     public class XRandom
     {
-        private long modlus = 2147483647;
+        private long modulus = 2147483647;
         private long mult1  = 24112;
         private long mult2  = 26143;
         private UInt64 zrng = 123456;
@@ -84,12 +84,12 @@ namespace Sudoku
             hi = (long)zrng;
             test1 = (hi & 0xFFFF) * mult1;
             test2 = (hi >> 16) * mult1 + (test1 >> 16);
-            hi = (test1 & 0xFFFF) - modlus + ((test2 & 0x7FFF) << 16) + (test2 >> 15);
-            if (hi < 0) hi += modlus;
+            hi = (test1 & 0xFFFF) - modulus + ((test2 & 0x7FFF) << 16) + (test2 >> 15);
+            if (hi < 0) hi += modulus;
             test1 = (hi & 0xFFFF) * mult2;
             test2 = (hi >> 16) * mult2 + (test1 >> 16);
-            hi = (test1 & 0xFFFF) - modlus + ((test2 & 0x7FFF)<<16) + (test2>>15);
-            if (hi < 0) hi += modlus;
+            hi = (test1 & 0xFFFF) - modulus + ((test2 & 0x7FFF)<<16) + (test2>>15);
+            if (hi < 0) hi += modulus;
             // The new state replaces the seed, so each call advances the sequence.
             zrng = (ulong)hi;
 
@@ -383,10 +383,10 @@ namespace Sudoku
         public void NewVisualList()
         {
             int i, j;
-            int fcnt = 0;
-            int lcntx = 0;
-            int lcnty = 0;
-            int lcount = 0;
+            int y2 = 0;
+            int tx = 0;
+            int ty = 0;
+            int x2 = 0;
             bool ready = false;
             int sum;
             int k = 0;
@@ -466,7 +466,7 @@ namespace Sudoku
                 // A clash or empty cell left means the rules could not finish the grid with this
                 // cell hidden: tmp is reset from backup and the cell gets mustVisiFlag. An
                 // accepted hide resets cc and lowers k.
-                if (TestGame(tmp, ref lcntx, ref lcnty, ref lcount, ref fcnt) > 0)
+                if (TestGame(tmp, ref tx, ref ty, ref x2, ref y2) > 0)
                 {
                     tmp.CopyFrom(backup);
                     Include(ref tmp.matrix[1, i, j].s, TFlags.mustVisiFlag);
@@ -512,7 +512,7 @@ namespace Sudoku
         /// <summary>
         /// Inclusive bounds of the 9×9 visibility snapshot.
         /// </summary>
-        private static int SolX = 8;
+        private static int solX = 8;
         private static int solY = 8;
 
         /// <summary>
@@ -524,7 +524,7 @@ namespace Sudoku
         {
             // Must run before RunSolution on a grid: it records the visibility that ResetSolution
             // and RestoreVisibleFlags read.
-            for (int i = 0; i <= SolX; i++)
+            for (int i = 0; i <= solX; i++)
                 for (int j = 0; j <= solY; j++)
                 {
                     solutionArea[i, j] = 0;
@@ -822,7 +822,7 @@ namespace Sudoku
         {
             // ResetSolution's ClearMatrix wipes layer 1's visibility, so it is put back here
             // before TestGame reads layer 1.
-            for (int i = 0; i <= SolX; i++)
+            for (int i = 0; i <= solX; i++)
                 for (int j = 0; j <= solY; j++)
                     if ((solutionArea[i, j] & TFlags.VisibleFlag) != 0)
                         Include(ref m.matrix[1, i, j].s, TFlags.VisibleFlag);
@@ -993,8 +993,8 @@ namespace Sudoku
         {
             int rx = 0;
             int ry = 0;
-            int lcount = 0;
-            int fcnt = 0;
+            int x2 = 0;
+            int y2 = 0;
             int ret = 0;
 
             // One pass: single candidate in a cell, then single place in a line, then in a box;
@@ -1026,7 +1026,7 @@ namespace Sudoku
             // In shotMode, a stall with empty cells but no clash falls back to trial placement.
             if (shotMode)
                 if (ret == 0)
-                    if (TestGame(m, ref rx, ref ry, ref lcount, ref fcnt) == incompError)
+                    if (TestGame(m, ref rx, ref ry, ref x2, ref y2) == incompError)
                         TestSolutionShotMode(m);
 
             RestoreVisibleFlags(ref m);
