@@ -20,7 +20,7 @@ namespace Sudoku
     public partial class MainWindow : Window
     {
 
-        // Soduku Game Settings
+        // Sudoku Game Settings
         private SudokuMatrix sm;
         static OperatingSystem osInfo = Environment.OSVersion;
         public static Version version = new Version(2, 0, 0);
@@ -477,10 +477,10 @@ namespace Sudoku
 
         private void MLoadGame_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog saveFileDialog1 = new System.Windows.Forms.OpenFileDialog();
-            saveFileDialog1.DefaultExt = "sdu";
-            saveFileDialog1.Title = "Load Sudoku";
-            if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            System.Windows.Forms.OpenFileDialog openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
+            openFileDialog1.DefaultExt = "sdu";
+            openFileDialog1.Title = "Load Sudoku";
+            if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 SudokuMatrix before = new SudokuMatrix();
                 FileStream df = null;
@@ -490,7 +490,7 @@ namespace Sudoku
                     sm.ClearMatrix(0, SudokuMatrix.Depth);
                     ClearScreenMatrix();
 
-                    df = new FileStream(saveFileDialog1.FileName, FileMode.Open);
+                    df = new FileStream(openFileDialog1.FileName, FileMode.Open);
                     BinaryReader dataFile = new BinaryReader(df);
 
                     // The file holds SudokuMatrix.Depth + 1 layers of 81 bytes each, with only the
@@ -498,11 +498,11 @@ namespace Sudoku
                     // MSaveDame_Click, or the cells end up in the wrong places.
                     for (int z = 0; z <= SudokuMatrix.Depth; z++)
                     {
-                        for (int y = 0; y < SudokuMatrix.HSize; y++)
+                        for (int x = 0; x < SudokuMatrix.HSize; x++)
                         {
-                            for (int x = 0; x < SudokuMatrix.vSize; x++)
+                            for (int y = 0; y < SudokuMatrix.vSize; y++)
                             {
-                                sm.matrix[z, y, x].v = dataFile.ReadByte();
+                                sm.matrix[z, x, y].v = dataFile.ReadByte();
                             }
                         }
                     }
@@ -536,14 +536,14 @@ namespace Sudoku
                     FileStream df = new FileStream(saveFileDialog1.FileName, FileMode.Create);
                     BinaryWriter dataFile = new BinaryWriter(df);
 
-                    // Writes the layers in the same z, y, x order that MLoadGame_Click reads them.
+                    // Writes the layers in the same z, x, y order that MLoadGame_Click reads them.
                     for (int z = 0; z <= SudokuMatrix.Depth; z++)
                     {
-                        for (int y = 0; y < SudokuMatrix.HSize; y++)
+                        for (int x = 0; x < SudokuMatrix.HSize; x++)
                         {
-                            for (int x = 0; x < SudokuMatrix.vSize; x++)
+                            for (int y = 0; y < SudokuMatrix.vSize; y++)
                             {
-                                dataFile.Write(sm.matrix[z, y, x].v);
+                                dataFile.Write(sm.matrix[z, x, y].v);
                             }
                         }
                     }
